@@ -1,0 +1,18 @@
+// Stand-in for the decoder of DirectorySync.Strings' hidden table, which the first commit does
+// not hold. By the owner's rule it decodes nothing: it answers an all-zero table, so every
+// lookup gives the empty string.
+using System.IO;
+
+namespace DirectorySync
+{
+    internal static class cd2e305661b975f96600c071999055758
+    {
+        // Longer than the highest offset that Strings.GetString is called with (1306).
+        private const int TableLength = 2048;
+
+        internal static byte[] c2db1de6a4122acadbc0970b52e4fcd3c(long key, Stream resource)
+        {
+            return new byte[TableLength];
+        }
+    }
+}
