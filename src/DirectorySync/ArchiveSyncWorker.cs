@@ -36,19 +36,23 @@ namespace DirectorySync {
             recentPaths[2] = string.Empty;
         }
         /// <summary>
-        /// A restart carries every current registration into the new instance as a Register change
-        /// and aborts the old thread. The instance is cleared in finally, so it is rebuilt even if
-        /// Abort throws. The new thread is not started here.
+        /// A restart carries every current registration into the new instance as a Register change,
+        /// followed by the changes still queued, and aborts the old thread, if it still has one. The
+        /// instance is cleared in finally, so it is rebuilt even if Abort throws. The new thread is
+        /// not started here.
         /// </summary>
         public static ArchiveSyncWorker GetInstance(bool restart = false) {
             List<KeyValuePair<SyncData, SyncAction>> changes = new List<KeyValuePair<SyncData, SyncAction>>();
             if (restart) {
                 if (instance != null) {
-                    foreach (SyncData item in instance.syncItems) {
-                        changes.Add(new KeyValuePair<SyncData, SyncAction>(item, SyncAction.Register));
+                    lock (instance.pendingChanges) {
+                        foreach (SyncData item in instance.syncItems) {
+                            changes.Add(new KeyValuePair<SyncData, SyncAction>(item, SyncAction.Register));
+                        }
+                        changes.AddRange(instance.pendingChanges);
                     }
                     try {
-                        instance.workerThread.Abort();
+                        instance.workerThread?.Abort();
                     } finally {
                         instance = null;
                     }
@@ -59,15 +63,23 @@ namespace DirectorySync {
             }
             return instance;
         }
+        // Callers queue from service threads while the worker applies the queue, so both lists are
+        // changed, and read by other threads, only under the lock on pendingChanges.
         public void QueueAdd(SyncData syncData) {
-            pendingChanges.Add(new KeyValuePair<SyncData, SyncAction>(syncData, SyncAction.Register));
+            lock (pendingChanges) {
+                pendingChanges.Add(new KeyValuePair<SyncData, SyncAction>(syncData, SyncAction.Register));
+            }
         }
         public void QueueRemove(SyncData syncData) {
-            pendingChanges.Add(new KeyValuePair<SyncData, SyncAction>(syncData, SyncAction.Unregister));
+            lock (pendingChanges) {
+                pendingChanges.Add(new KeyValuePair<SyncData, SyncAction>(syncData, SyncAction.Unregister));
+            }
         }
         public void QueueAllForRemoval() {
-            foreach (SyncData item in syncItems) {
-                pendingChanges.Add(new KeyValuePair<SyncData, SyncAction>(item, SyncAction.Unregister));
+            lock (pendingChanges) {
+                foreach (SyncData item in syncItems) {
+                    pendingChanges.Add(new KeyValuePair<SyncData, SyncAction>(item, SyncAction.Unregister));
+                }
             }
         }
         private void WorkerLoop() {
@@ -75,28 +87,30 @@ namespace DirectorySync {
                 Logger.Log(Strings.GetString(939), false);
                 // Queued changes are applied before scanning, so a newly registered item is copied
                 // in the same pass.
-                if (pendingChanges.Count > 0) {
-                    Logger.Log(Strings.GetString(970) + pendingChanges.Count, false);
-                    List<KeyValuePair<SyncData, SyncAction>> changes = pendingChanges;
-                    foreach (KeyValuePair<SyncData, SyncAction> pair in changes) {
-                        Logger.Log(Strings.GetString(1005) + pair.Key.driveDirectory + Strings.GetString(1026) + (pair.Value == SyncAction.Register ? Strings.GetString(1060) : Strings.GetString(1047)), false);
-                        switch (pair.Value) {
-                        case SyncAction.Register:
-                            Logger.Log(Strings.GetString(1067), false);
-                            // A pair counts as a duplicate only when both its drive and original
-                            // paths match. Registering it again is ignored.
-                            if (syncItems.Count((existing) => existing.driveDirectory == pair.Key.driveDirectory && existing.originalDirectory == pair.Key.originalDirectory) == 0) {
-                                syncItems.Add(pair.Key);
+                lock (pendingChanges) {
+                    if (pendingChanges.Count > 0) {
+                        Logger.Log(Strings.GetString(970) + pendingChanges.Count, false);
+                        List<KeyValuePair<SyncData, SyncAction>> changes = pendingChanges;
+                        foreach (KeyValuePair<SyncData, SyncAction> pair in changes) {
+                            Logger.Log(Strings.GetString(1005) + pair.Key.driveDirectory + Strings.GetString(1026) + (pair.Value == SyncAction.Register ? Strings.GetString(1060) : Strings.GetString(1047)), false);
+                            switch (pair.Value) {
+                            case SyncAction.Register:
+                                Logger.Log(Strings.GetString(1067), false);
+                                // A pair counts as a duplicate only when both its drive and original
+                                // paths match. Registering it again is ignored.
+                                if (syncItems.Count((existing) => existing.driveDirectory == pair.Key.driveDirectory && existing.originalDirectory == pair.Key.originalDirectory) == 0) {
+                                    syncItems.Add(pair.Key);
+                                }
+                                break;
+                            case SyncAction.Unregister:
+                                Logger.Log(Strings.GetString(1092), false);
+                                // This removes every match and does nothing if none exists.
+                                syncItems.RemoveAll((existing) => existing.driveDirectory == pair.Key.driveDirectory && existing.originalDirectory == pair.Key.originalDirectory);
+                                break;
                             }
-                            break;
-                        case SyncAction.Unregister:
-                            Logger.Log(Strings.GetString(1092), false);
-                            // This removes every match and does nothing if none exists.
-                            syncItems.RemoveAll((existing) => existing.driveDirectory == pair.Key.driveDirectory && existing.originalDirectory == pair.Key.originalDirectory);
-                            break;
                         }
+                        pendingChanges.Clear();
                     }
-                    pendingChanges.Clear();
                 }
                 Logger.Log(Strings.GetString(1117) + syncItems.Count, false);
                 Logger.Log(Strings.GetString(1152), false);
@@ -154,26 +168,33 @@ namespace DirectorySync {
                     if (EnsureParentDirectory(entry.TargetFile)) {
                         FileInfo source = new FileInfo(entry.SourceFile);
                         // The bit is cleared before copying, so a write that lands during the copy
-                        // sets it again and the file is copied on the next pass.
+                        // sets it again and the file is copied on the next pass. A failed copy or
+                        // rename sets it again too.
                         source.Attributes = source.Attributes & ~(FileAttributes.Archive);
-                        // The copy goes to a temporary name beside the target first, so the old
-                        // target is replaced only after a complete copy exists.
-                        FileInfo copied = source.CopyTo(entry.TargetFile + Strings.GetString(1299), true);
-                        FileInfo tempFile = new FileInfo(entry.TargetFile + Strings.GetString(1299));
-                        FileInfo existing = null;
                         try {
-                            existing = new FileInfo(entry.TargetFile);
+                            // The copy goes to a temporary name beside the target first, so the old
+                            // target is replaced only after a complete copy exists.
+                            FileInfo copied = source.CopyTo(entry.TargetFile + Strings.GetString(1299), true);
+                            FileInfo tempFile = new FileInfo(entry.TargetFile + Strings.GetString(1299));
+                            FileInfo existing = null;
+                            try {
+                                existing = new FileInfo(entry.TargetFile);
+                            } catch (Exception) {
+                            }
+                            // The old target is moved aside, over a backup that an interrupted pass
+                            // left, the new copy is renamed into place, and only then is the old file
+                            // deleted. The target name is briefly absent between the two moves.
+                            if (existing.Exists) {
+                                File.Delete(entry.TargetFile + Strings.GetString(1306));
+                                existing.MoveTo(entry.TargetFile + Strings.GetString(1306));
+                                tempFile.MoveTo(entry.TargetFile);
+                                existing.Delete();
+                            } else {
+                                tempFile.MoveTo(entry.TargetFile);
+                            }
                         } catch (Exception) {
-                        }
-                        // The old target is moved aside, the new copy is renamed into place, and
-                        // only then is the old file deleted. The target name is briefly absent
-                        // between the two moves.
-                        if (existing.Exists) {
-                            existing.MoveTo(entry.TargetFile + Strings.GetString(1306));
-                            tempFile.MoveTo(entry.TargetFile);
-                            existing.Delete();
-                        } else {
-                            tempFile.MoveTo(entry.TargetFile);
+                            source.Attributes = source.Attributes | FileAttributes.Archive;
+                            throw;
                         }
                     }
                 } catch (Exception ex) {
@@ -183,14 +204,14 @@ namespace DirectorySync {
         }
         /// <summary>
         /// Missing ancestors are created from the top down by recursion. This returns false if any
-        /// level cannot be created.
+        /// level cannot be created, or the root itself is missing.
         /// </summary>
         private bool EnsureParentDirectory(string path) {
             var parent = Path.GetDirectoryName(path);
             if (Directory.Exists(parent)) {
                 return true;
             }
-            if (EnsureParentDirectory(parent)) {
+            if (parent != null && EnsureParentDirectory(parent)) {
                 try {
                     Directory.CreateDirectory(parent);
                     return true;
@@ -203,13 +224,13 @@ namespace DirectorySync {
         private struct ArchiveFileEntry {
             public ArchiveFileEntry(string sourceRoot, string targetRoot, string filePath) {
                 // The +1 skips the separator after the root. For example, root "D:\w" and file
-                // "D:\w\a\b.txt" give "a\b.txt".
-                var relativePath = filePath.Substring(sourceRoot.Length + 1);
+                // "D:\w\a\b.txt" give "a\b.txt"; a root that is the file itself gives "".
+                var relativePath = filePath.Length > sourceRoot.Length ? filePath.Substring(sourceRoot.Length + 1) : string.Empty;
                 // The path is recorded when the file is found to have changed, before any copy is
                 // tried.
                 PushRecentPath(filePath);
-                SourceFile = sourceRoot + Path.DirectorySeparatorChar + relativePath;
-                TargetFile = targetRoot + Path.DirectorySeparatorChar + relativePath;
+                SourceFile = Path.Combine(sourceRoot, relativePath);
+                TargetFile = Path.Combine(targetRoot, relativePath);
             }
             public string SourceFile;
             public string TargetFile;
@@ -237,8 +258,10 @@ namespace DirectorySync {
                     workerThread.Join();
                 }
                 workerThread = null;
-                pendingChanges.Clear();
-                syncItems.Clear();
+                lock (pendingChanges) {
+                    pendingChanges.Clear();
+                    syncItems.Clear();
+                }
                 return true;
             } catch (Exception ex) {
                 Logger.Log(ex.ToString(), true);
@@ -262,7 +285,7 @@ namespace DirectorySync {
             } catch (Exception ex) {
                 Logger.Log(ex.ToString(), true);
                 if (!isRetry) {
-                    StartWorker(true);
+                    return StartWorker(true);
                 }
             }
             return false;

@@ -146,26 +146,9 @@ namespace TalnoZa
             });
         }
 
-        /// <summary>
-        /// After StopSync the old thread is gone, so the restart throws; GetInstance has then
-        /// cleared the instance, and a fresh one is started.
-        /// </summary>
         public bool StartSync(string auth)
         {
-            return Run(auth, () =>
-            {
-                ArchiveSyncWorker worker;
-                try
-                {
-                    worker = ArchiveSyncWorker.GetInstance(true);
-                }
-                catch (Exception ex)
-                {
-                    Logger.Log("Sync worker restarted without its old thread: " + ex.Message, false);
-                    worker = ArchiveSyncWorker.GetInstance();
-                }
-                return worker.StartWorker();
-            });
+            return Run(auth, () => ArchiveSyncWorker.GetInstance(true).StartWorker());
         }
 
         public bool StopSync(string auth)
