@@ -90,8 +90,7 @@ namespace DirectorySync {
                 lock (pendingChanges) {
                     if (pendingChanges.Count > 0) {
                         Logger.Log(Strings.GetString(970) + pendingChanges.Count, false);
-                        List<KeyValuePair<SyncData, SyncAction>> changes = pendingChanges;
-                        foreach (KeyValuePair<SyncData, SyncAction> pair in changes) {
+                        foreach (KeyValuePair<SyncData, SyncAction> pair in pendingChanges) {
                             Logger.Log(Strings.GetString(1005) + pair.Key.driveDirectory + Strings.GetString(1026) + (pair.Value == SyncAction.Register ? Strings.GetString(1060) : Strings.GetString(1047)), false);
                             switch (pair.Value) {
                             case SyncAction.Register:
@@ -174,8 +173,7 @@ namespace DirectorySync {
                         try {
                             // The copy goes to a temporary name beside the target first, so the old
                             // target is replaced only after a complete copy exists.
-                            FileInfo copied = source.CopyTo(entry.TargetFile + Strings.GetString(1299), true);
-                            FileInfo tempFile = new FileInfo(entry.TargetFile + Strings.GetString(1299));
+                            FileInfo tempFile = source.CopyTo(entry.TargetFile + Strings.GetString(1299), true);
                             FileInfo existing = null;
                             try {
                                 existing = new FileInfo(entry.TargetFile);
@@ -239,10 +237,8 @@ namespace DirectorySync {
         /// The oldest path is dropped. Pushing d onto [a,b,c] gives [d,a,b].
         /// </summary>
         private static void PushRecentPath(string path) {
-            var newest = recentPaths[0];
-            var middle = recentPaths[1];
-            recentPaths[2] = middle;
-            recentPaths[1] = newest;
+            recentPaths[2] = recentPaths[1];
+            recentPaths[1] = recentPaths[0];
             recentPaths[0] = path;
         }
         /// <summary>
