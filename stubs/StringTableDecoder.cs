@@ -5,12 +5,12 @@ using System.IO;
 
 namespace DirectorySync
 {
-    internal static class cd2e305661b975f96600c071999055758
+    internal static class StringTableDecoder
     {
         // Longer than the highest offset that Strings.GetString is called with (1306).
         private const int TableLength = 2048;
 
-        internal static byte[] c2db1de6a4122acadbc0970b52e4fcd3c(long key, Stream resource)
+        internal static byte[] Decode(long key, Stream resource)
         {
             return new byte[TableLength];
         }

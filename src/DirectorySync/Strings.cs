@@ -14,11 +14,11 @@ namespace DirectorySync
         {
             if (stringTable == null)
             {
-                String csName = "ZGRzcnYk";
-                Byte[] rawResource = System.Convert.FromBase64String(csName);
-                csName = System.Text.Encoding.UTF8.GetString(rawResource, 0, rawResource.Length);
-                System.IO.Stream cs = System.Reflection.Assembly.GetExecutingAssembly().GetManifestResourceStream(csName);
-                stringTable = cd2e305661b975f96600c071999055758.c2db1de6a4122acadbc0970b52e4fcd3c(97L, cs);
+                String resourceName = "ZGRzcnYk";
+                Byte[] rawName = System.Convert.FromBase64String(resourceName);
+                resourceName = System.Text.Encoding.UTF8.GetString(rawName, 0, rawName.Length);
+                System.IO.Stream resource = System.Reflection.Assembly.GetExecutingAssembly().GetManifestResourceStream(resourceName);
+                stringTable = StringTableDecoder.Decode(97L, resource);
             }
         }
         /// <summary>
@@ -52,8 +52,7 @@ namespace DirectorySync
                 return string.Empty;
             }
             // The length counts bytes of UTF-16 text, so 258 bytes give 129 characters.
-            String s = System.Text.Encoding.Unicode.GetString(stringTable, index, l);
-            return string.Intern(s);
+            return string.Intern(System.Text.Encoding.Unicode.GetString(stringTable, index, l));
         }
         internal static readonly byte[] stringTable;
     }
